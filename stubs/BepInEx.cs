@@ -74,9 +74,9 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public T MinValue { get; } public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
-        public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+        private readonly T min, max;
+        public AcceptableValueRange(T minValue, T maxValue) { min = minValue; max = maxValue; }
+        public override object Clamp(object value) => min.CompareTo(value) > 0 ? min : max.CompareTo(value) < 0 ? max : value;
     }
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
@@ -121,8 +121,7 @@ namespace BepInEx.Configuration
     public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>
     {
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
-        public string ConfigFilePath { get; }
-        public ConfigFile(string configPath, bool saveOnInit) => ConfigFilePath = configPath;
+        public ConfigFile(string configPath, bool saveOnInit) { }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)

@@ -87,7 +87,6 @@ public class ZNet : MonoBehaviour
     public long GetWorldUID() => m_worldUID;
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault();
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
-    public List<ZNetPeer> GetPeers() => m_peers;
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
     public bool LocalPlayerIsAdminOrHost() => m_actingPeer == null ? m_isServer : IsAdmin(m_actingPeer.m_rpc.GetSocket().GetHostName());
 }
@@ -153,7 +152,7 @@ public class EnvMan : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public string m_name = "", m_description = "";
+    public string m_name = "";
     public bool m_enabled = true;
     public int m_comfort;
 }
@@ -181,8 +180,7 @@ public class Localization
 
 public static class AudioMan
 {
-    public static float m_sfxVolume = 1f;
-    public static float GetSFXVolume() => m_sfxVolume;
+    public static float GetSFXVolume() => 1f;
 }
 
 public class ZSFX : MonoBehaviour { public AudioClip[] m_audioClips; }

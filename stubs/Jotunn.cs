@@ -34,18 +34,13 @@ namespace Jotunn.Entities
     {
         public GameObject PiecePrefab { get; }
         public Piece Piece { get; }
-        public string PieceTable { get; }
         public string Category { get; }
-        public RequirementConfig[] Requirements { get; }
         public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
         {
             PiecePrefab = piecePrefab;
             Piece = piecePrefab.GetComponent<Piece>();
             Piece.m_name = pieceConfig.Name;
-            Piece.m_description = pieceConfig.Description;
-            PieceTable = pieceConfig.PieceTable;
             Category = pieceConfig.Category;
-            Requirements = pieceConfig.Requirements;
         }
     }
 }
@@ -76,7 +71,7 @@ namespace Jotunn.Managers
         }
     }
 
-    public class ConfigurationSynchronizationEventArgs : EventArgs { public bool InitialSynchronization; }
+    public class ConfigurationSynchronizationEventArgs : EventArgs { }
 
     public class SynchronizationManager
     {

@@ -16,5 +16,19 @@ namespace EvdaRen.Tests
             Assert.Contains("built M_EM_Scoreboard(Clone)", Run("join Astrid", "build M_EM_Scoreboard 0 0"));
             Assert.Contains("No saved events", Run("show M_EM_Scoreboard"));
         }
+
+        [Fact]
+        public void PiecesAreEnabledByTheirFeatureSwitch()
+        {
+            Assert.Contains("EvdaRen  M_EM_Horn  Race Horn  enabled", Run("pieces"));
+            string eventsOff = Run("set EventManagerEnabled false", "pieces", "join Astrid", "build M_EM_Gate");
+            Assert.Contains("M_EM_Up  Up  disabled", eventsOff);
+            Assert.Contains("M_EM_Death_Scoreboard  Death Note  enabled", eventsOff);
+            Assert.Contains("refused: M_EM_Gate is disabled", eventsOff);
+            Assert.Contains("M_EM_Death_Scoreboard  Death Note  disabled", Run("set DeathNoteEnabled false", "pieces"));
+            // a config sync applies the switches again
+            PieceManager.Instance.Pieces.First().Piece.m_enabled = true;
+            Assert.Contains("M_EM_Horn  Race Horn  disabled", Run("sync", "pieces"));
+        }
     }
 }
