@@ -137,7 +137,7 @@ public static class Host
                 default: Console.WriteLine("unknown command"); return true;
             }
         }
-        catch (Exception e) when (e is KeyNotFoundException || e is ArgumentException || e is IndexOutOfRangeException || e is FormatException || e is NullReferenceException)
+        catch (Exception e)
         {
             Console.WriteLine("error: " + e.Message);
         }

@@ -263,7 +263,7 @@ namespace EvdaRen
                 ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, StateRpc, payload, historyText, selectionText);
         }
 
-        private static string Format(float seconds) => TimeSpan.FromSeconds(seconds).ToString(@"mm\:ss\.ff");
+        private static string Format(float seconds) => $"{(int)(seconds / 60f):00}:" + TimeSpan.FromSeconds(seconds).ToString(@"ss\.ff");
 
         private static string Date(CompletedEvent entry) =>
             DateTime.TryParse(entry.CompletedUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime date)

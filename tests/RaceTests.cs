@@ -25,6 +25,14 @@ namespace EvdaRen.Tests
         }
 
         [Fact]
+        public void RaceTimesOverAnHourKeepTheirMinutes()
+        {
+            Grounds();
+            Assert.Contains("Astrid finished in 61:58.", Run("use M_EM_Start_Rune", "use M_EM_Horn", "wait 3725", "use M_EM_Finish_Rune"));
+            Assert.StartsWith("1. Astrid  61:58.", Board());
+        }
+
+        [Fact]
         public void RaceDeathsCountOnlyForRunningRacers()
         {
             Grounds();

@@ -18,6 +18,14 @@ namespace EvdaRen.Tests
         }
 
         [Fact]
+        public void TheStartReportsABadCommandAndGoesOn()
+        {
+            string bad = Run("press PreviewEventBoard On", "set DeathSoundRepeats 99999999999");
+            Assert.Matches("(?s)> press PreviewEventBoard On\nerror: .*> set DeathSoundRepeats 99999999999\nerror: ", bad);
+            Assert.True(Host.Execute("pieces"));
+        }
+
+        [Fact]
         public void PiecesAreEnabledByTheirFeatureSwitch()
         {
             Assert.Contains("EvdaRen  M_EM_Horn  Race Horn  enabled", Run("pieces"));
