@@ -66,7 +66,7 @@ public static class Host
         for (int i = 0; i < Math.Max(1, (int)Math.Round(seconds / 0.1f)); i++)
         {
             Engine.Frame(0.1f);
-            foreach (string label in GUI.Drawn.Where(l => !l.StartsWith("[")).Distinct().Except(notices)) Console.WriteLine("[screen] " + label);
+            foreach (string label in GUI.Drawn.Distinct().Except(notices)) Console.WriteLine("[screen] " + label);
             notices = new HashSet<string>(GUI.Drawn);
             var playing = Playing().ToList();
             foreach (AudioSource source in playing.Except(sounds)) Console.WriteLine("[sound] " + Describe(source));
@@ -92,7 +92,7 @@ public static class Host
                 case "join": Join(words[1]); break;
                 case "as":
                     Player.m_localPlayer = Players[words[1]];
-                    ZNet.instance.m_actingPeer = ZNet.instance.GetPeer(Player.m_localPlayer.GetPlayerID());
+                    ZNet.instance.m_actingPeer = ZNet.instance.m_peers.FirstOrDefault(p => p.m_playerName == words[1]);
                     break;
                 case "pieces":
                     foreach (var piece in PieceManager.Instance.Pieces)
@@ -150,7 +150,8 @@ public static class Host
         long id = Players.Count + 1;
         var player = new GameObject("Player " + name).AddComponent<Player>();
         player.m_name = name;
-        player.m_playerID = id;
+        // a character keeps its id from run to run, as the game saves it with the character
+        player.m_playerID = (long)name.Aggregate(14695981039346656037UL, (h, c) => (h ^ c) * 1099511628211UL);
         player.transform.position = new Vector3(id * 2f, 0f, -3f);
         if (Players.Count == 0) Player.m_localPlayer = player;
         else ZNet.instance.m_peers.Add(new ZNetPeer(id, name, name.ToLowerInvariant() + "-host"));

@@ -30,7 +30,7 @@ namespace EvdaRen
         private ZRoutedRpc registeredRpc;
         private string filePath, payload, historyText, selectionText;
         private bool canSave, stateReceived, showingEvent;
-        private float startTime;
+        private double startTime;
         private int selected, generation;
 
         internal static void Initialize(ConfigFile config)
@@ -174,7 +174,7 @@ namespace EvdaRen
                 if (count != "GO!") yield return new WaitForSecondsRealtime(1f);
             }
             phase = Phase.Running;
-            startTime = Time.unscaledTime;
+            startTime = Time.unscaledTimeAsDouble;
             Broadcast();
         }
 
@@ -183,7 +183,7 @@ namespace EvdaRen
             CompletedEventResult racer = phase == Phase.Running ? racers.FirstOrDefault(x => x.PlayerName == name && !x.Finished) : null;
             if (racer == null) { Message(sender, "You are not in a running race."); return; }
             racer.Finished = true;
-            racer.TimeSeconds = Time.unscaledTime - startTime;
+            racer.TimeSeconds = (float)(Time.unscaledTimeAsDouble - startTime);
             Message(ZRoutedRpc.Everybody, $"{name} finished in {Format(racer.TimeSeconds)}");
             if (racers.All(x => x.Finished)) EndRace();
             else Broadcast();

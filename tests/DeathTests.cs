@@ -17,13 +17,21 @@ namespace EvdaRen.Tests
         {
             string death = Run("set DeathSoundRepeats 2", "join Astrid", "build M_EM_Death_Scoreboard 0 0", "die Fall");
             Assert.Contains("[screen] Astrid died from a fall (Deaths: 1)", death);
-            Assert.Contains("\"Deaths\":1,\"PlayerId\":1,\"PlayerName\":\"Astrid\"", File.ReadAllText(Saved("Deaths")));
+            Assert.Contains($"\"Deaths\":1,\"PlayerId\":{Host.Players["Astrid"].GetPlayerID()},\"PlayerName\":\"Astrid\"", File.ReadAllText(Saved("Deaths")));
             Assert.Equal(new[] { "1.", "Astrid", "1" }, new[] { Cell("DeathRank_0"), Cell("DeathName_0"), Cell("DeathCount_0") });
             // the sound waits for its delay, plays at the death gain (250 %) and repeats
             Assert.DoesNotContain("[sound]", Run("wait 1.8"));
             Assert.Contains("[sound] Peldevik death announcement sound: death_note, volume 1, 2D, level 2.5", Run("wait 0.2"));
             Assert.Contains("sound Peldevik death announcement sound", Run("wait 6", "show"));
             Assert.DoesNotContain("death announcement sound", Run("wait 2.5", "show"));
+        }
+
+        [Fact]
+        public void SavedTotalsStayWithTheirPlayerInTheNextSession()
+        {
+            Run("join Astrid", "join [Viking]Bjorn", "die Fall");
+            Host.NewWorld();
+            Assert.Contains("[screen] [Viking]Bjorn died from a fall (Deaths: 1)", Run("join [Viking]Bjorn", "join Astrid", "die Fall"));
         }
 
         [Fact]
@@ -42,14 +50,15 @@ namespace EvdaRen.Tests
         public void ReportsAreRefusedWhenMalformedRepeatedOrForAnotherPlayer()
         {
             Run("join Astrid", "join Bjorn", "build M_EM_Death_Scoreboard 0 0");
+            long bjorn = Host.Players["Bjorn"].GetPlayerID();
             // the host's game may report only its own player
-            Send("PeldevikDeaths_Report", Report(2, "Bjorn"));
+            Send("PeldevikDeaths_Report", Report(bjorn, "Bjorn"));
             Run("as Bjorn");
             Send("PeldevikDeaths_Report", "{\"Cause\":");
-            Send("PeldevikDeaths_Report", Report(2, "Bjorn", "short"));
+            Send("PeldevikDeaths_Report", Report(bjorn, "Bjorn", "short"));
             // a peer's report counts once per event id, under the peer's own name
-            Send("PeldevikDeaths_Report", Report(2, "Astrid"));
-            Send("PeldevikDeaths_Report", Report(2, "Astrid"));
+            Send("PeldevikDeaths_Report", Report(bjorn, "Astrid"));
+            Send("PeldevikDeaths_Report", Report(bjorn, "Astrid"));
             Assert.Equal(new[] { "Bjorn", "1", "" }, new[] { Cell("DeathName_0"), Cell("DeathCount_0"), Cell("DeathName_1") });
         }
 

@@ -25,11 +25,12 @@ namespace EvdaRen.Tests
         }
 
         [Fact]
-        public void RaceTimesOverAnHourKeepTheirMinutes()
+        public void RaceTimesStayExactOverAnHourAndOnAServerUpForDays()
         {
+            Engine.Frame(600000f); // the server has been up for a week
             Grounds();
-            Assert.Contains("Astrid finished in 61:58.", Run("use M_EM_Start_Rune", "use M_EM_Horn", "wait 3725", "use M_EM_Finish_Rune"));
-            Assert.StartsWith("1. Astrid  61:58.", Board());
+            Assert.Contains("Astrid finished in 61:58.10", Run("use M_EM_Start_Rune", "use M_EM_Horn", "wait 3725", "use M_EM_Finish_Rune"));
+            Assert.StartsWith("1. Astrid  61:58.10", Board());
         }
 
         [Fact]
