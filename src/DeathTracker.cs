@@ -219,7 +219,7 @@ namespace EvdaRen
 
         private static string CleanOptional(string value) => string.IsNullOrWhiteSpace(value) ? "" : Clean(value);
 
-        private static bool FromServer(long sender) => ZNet.instance != null && (ZNet.instance.IsServer() && sender == ZNet.GetUID() ||
+        internal static bool FromServer(long sender) => ZNet.instance != null && (ZNet.instance.IsServer() && sender == ZNet.GetUID() ||
             !ZNet.instance.IsServer() && ZNet.instance.GetServerPeer()?.m_uid == sender);
 
         private void ReceiveState(long sender, string json)

@@ -100,9 +100,6 @@ namespace EvdaRen
             return true;
         }
 
-        private static bool FromServer(long sender) => ZNet.instance != null && (ZNet.instance.IsServer() && sender == ZNet.GetUID() ||
-            !ZNet.instance.IsServer() && ZNet.instance.GetServerPeer()?.m_uid == sender);
-
         private static bool IsAdminName(string name) => !string.IsNullOrWhiteSpace(name) &&
             (RaceAdmins?.Value ?? "").Split(',').Any(x => string.Equals(x.Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase));
 
@@ -237,7 +234,7 @@ namespace EvdaRen
 
         private void ReceiveState(long sender, string board, string events, string selection)
         {
-            if (ZNet.instance == null || ZNet.instance.IsServer() || !FromServer(sender)) return;
+            if (ZNet.instance == null || ZNet.instance.IsServer() || !DeathTracker.FromServer(sender)) return;
             payload = board;
             historyText = events;
             selectionText = selection;
@@ -247,12 +244,12 @@ namespace EvdaRen
 
         private void ReceiveHorn(long sender, string sound, Vector3 position, bool global)
         {
-            if (FromServer(sender) && FeatureSwitches.EventEnabled) HornSoundSettings.Play(sound, position, false, global);
+            if (DeathTracker.FromServer(sender) && FeatureSwitches.EventEnabled) HornSoundSettings.Play(sound, position, false, global);
         }
 
         private void ReceiveMessage(long sender, string text)
         {
-            if (FromServer(sender) && MessageHud.instance != null) MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text);
+            if (DeathTracker.FromServer(sender) && MessageHud.instance != null) MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text);
         }
 
         private void Broadcast()
