@@ -99,7 +99,7 @@ namespace EvdaRen
             ZRoutedRpc.instance.Register<string>(ResultRpc, ReceiveResult);
         }
 
-        private static bool IsServer(long sender)
+        private static bool FromServer(long sender)
         {
             // A message counts as from the server only when the sender is the local UID on the
             // server, or the server peer's UID on a client, so cleared and result messages sent by
@@ -132,7 +132,7 @@ namespace EvdaRen
 
         private static void ReceiveCleared(long sender, int kind)
         {
-            if (!IsServer(sender)) return;
+            if (!FromServer(sender)) return;
             if (kind == 0)
             {
                 // Each client turns off the event board preview before refreshing its view of the
@@ -145,7 +145,7 @@ namespace EvdaRen
 
         private static void ReceiveResult(long sender, string message)
         {
-            if (IsServer(sender) && MessageHud.instance != null)
+            if (FromServer(sender) && MessageHud.instance != null)
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, message);
         }
 
