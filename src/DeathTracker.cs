@@ -211,8 +211,7 @@ namespace EvdaRen
             entry.PlayerName = playerName;
             entry.Deaths++;
             SaveTotals();
-            string json2 = Serialize(totals);
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, StateRpc, json2);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, StateRpc, Serialize(totals));
             DeathAnnouncement announcement = new DeathAnnouncement { PlayerName = playerName, Killer = CleanOptional(report.Killer), Cause = report.Cause, Deaths = entry.Deaths, PlayerId = entry.PlayerId, FirstDeath = first };
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, AnnouncementRpc, Serialize(announcement));
         }
