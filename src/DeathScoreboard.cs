@@ -11,10 +11,10 @@ public class DeathScoreboard : MonoBehaviour
     private readonly TMP_Text[] columns = new TMP_Text[3];
     private readonly TMP_Text[] glowColumns = new TMP_Text[3];
     private readonly List<Material> materials = new List<Material>();
-    private readonly TMP_Text[] rankCells = new TMP_Text[30];
-    private readonly TMP_Text[] nameCells = new TMP_Text[30];
-    private readonly TMP_Text[] countCells = new TMP_Text[30];
-    private readonly TMP_Text[] blueNameCells = new TMP_Text[30];
+    private readonly TMP_Text[] rankCells = new TMP_Text[DeathStoneLayout.PageSize];
+    private readonly TMP_Text[] nameCells = new TMP_Text[DeathStoneLayout.PageSize];
+    private readonly TMP_Text[] countCells = new TMP_Text[DeathStoneLayout.PageSize];
+    private readonly TMP_Text[] blueNameCells = new TMP_Text[DeathStoneLayout.PageSize];
     private Material separatorMaterial;
     private TMP_Text scoreText;
     private Material carvedMaterial;
@@ -41,7 +41,7 @@ public class DeathScoreboard : MonoBehaviour
         float columnWidth = (right - left) / 3f; float font = scoreText.fontSize; scoreText.text = "";
         for (int c = 0; c < 3; c++) { columns[c] = MakeText("CarvedNames_" + c, left + c * columnWidth + columnWidth * .025f, columnWidth * .95f, top, bottom, font, false); glowColumns[c] = MakeText("BlueNames_" + c, left + c * columnWidth + columnWidth * .025f, columnWidth * .95f, top, bottom, font, true); }
         float rowHeight = (top - bottom) / 10f;
-        for (int i = 0; i < 30; i++)
+        for (int i = 0; i < DeathStoneLayout.PageSize; i++)
         {
             int column = i / 10, row = i % 10;
             float x = left + column * columnWidth + columnWidth * .025f, y = top - row * rowHeight, width = columnWidth * .95f;
@@ -133,7 +133,7 @@ public class DeathScoreboard : MonoBehaviour
 
     private void ShowCells(bool show)
     {
-        for (int i = 0; i < 30; i++)
+        for (int i = 0; i < DeathStoneLayout.PageSize; i++)
         {
             if (rankCells[i] == null) continue;
             rankCells[i].gameObject.SetActive(show); nameCells[i].gameObject.SetActive(show); countCells[i].gameObject.SetActive(show); blueNameCells[i].gameObject.SetActive(show);
@@ -162,7 +162,7 @@ public class DeathScoreboard : MonoBehaviour
         foreach (TMP_Text column in columns) column.gameObject.SetActive(false);
         foreach (TMP_Text column in glowColumns) column.gameObject.SetActive(false);
         ShowCells(true);
-        for (int i = 0; i < 30; i++)
+        for (int i = 0; i < DeathStoneLayout.PageSize; i++)
         {
             int index = start + i; bool present = index < rows.Count;
             rankCells[i].text = present ? (index + 1) + "." : "";

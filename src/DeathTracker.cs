@@ -252,7 +252,7 @@ namespace EvdaRen
                 firstDeathGlow[data.PlayerId] = Time.unscaledTime + 15f;
                 var ranked = totals.Players.OrderByDescending(x => x.Deaths).ThenBy(x => x.PlayerName).ToList();
                 int position = ranked.FindIndex(x => x.PlayerId == data.PlayerId);
-                if (position >= 0) page = position / 30;
+                if (position >= 0) page = position / DeathStoneLayout.PageSize;
                 pageStarted = Time.unscaledTime;
                 RefreshBoards();
                 if (!PreviewBoard.Value)
@@ -371,9 +371,9 @@ namespace EvdaRen
                 ? DeathStoneLayout.Preview()
                 : totals.Players.OrderByDescending(x => x.Deaths).ThenBy(x => x.PlayerName)
                     .Select(x => new DeathStoneRow { Id = x.PlayerId, Name = Clean(x.PlayerName), Deaths = x.Deaths }).ToList();
-            int maxPages = Math.Max(1, (rows.Count + 30 - 1) / 30);
+            int maxPages = Math.Max(1, (rows.Count + DeathStoneLayout.PageSize - 1) / DeathStoneLayout.PageSize);
             int visiblePage = page % maxPages;
-            int start = visiblePage * 30;
+            int start = visiblePage * DeathStoneLayout.PageSize;
             for (int i = boards.Count - 1; i >= 0; i--)
             {
                 if (boards[i] == null) boards.RemoveAt(i);
