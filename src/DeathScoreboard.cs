@@ -90,7 +90,6 @@ public class DeathScoreboard : MonoBehaviour
         if (glow) blueMaterial = material; else carvedMaterial = material;
         materials.Add(material);
         text.fontSharedMaterial = material;
-        text.color = glow ? new Color(0.15f, 0.65f, 1f) : new Color(0.12f, 0.13f, 0.14f);
         // Keep the face colour white so text.color controls the carved and glowing tone.
         material.SetColor("_FaceColor", Color.white);
         Set(material, "_FaceDilate", 0f);

@@ -165,7 +165,7 @@ namespace EvdaRen
             component.Label = label;
 
             // Use the physical pressure-pad footprint, not the visual model.
-            // The promised captions sit directly underneath each button.
+            // The captions sit directly underneath each button.
             Bounds bounds = ButtonBounds(button);
             // The caption is 0.06 wider than the collider but at least 0.15 wide, and it spans
             // 0.25 downward starting 0.04 below the collider's bottom edge.
@@ -178,7 +178,6 @@ namespace EvdaRen
             text.enableAutoSizing = false;
             text.fontSize = baseFont * 0.85f;
             text.fontStyle = FontStyles.Normal;
-            text.overflowMode = TextOverflowModes.Truncate;
             text.textWrappingMode = TextWrappingModes.NoWrap;
             text.overflowMode = TextOverflowModes.Overflow;
             text.text = caption;
